@@ -256,9 +256,9 @@ namespace ElaticHealthReporter
 
                 var client =  ErrorLocalHost ? Helper.GetClient() : GetClient(ElasticSearchURL, string.Empty,false, ElasticSearchUserName, elasticSearchPassword);
                 
-                var clusterStateResponse = client.ClusterState();
+                var clusterStateResponse = client.Cluster.State();
 
-                var nodeReponse = client.NodesInfo();
+                var nodeReponse = client.Nodes.Info();
                 Notifier.LogFile("Cluster Nodes Count: "+ nodeReponse.Nodes.Count().ToString(), "INFO");
                 Notifier.LogFile(string.Format("Cluster Nodes Server Error : {0}", nodeReponse.ServerError), "INFO");
 
@@ -308,7 +308,7 @@ namespace ElaticHealthReporter
 
                 Notifier.LogFile("Successfuly created client to get Elastic cluster information ..... ", "INFO");
 
-                var clusterHealthReponse = client.ClusterHealth();
+                var clusterHealthReponse = client.Cluster.Health();
 
 
                 if(clusterHealthReponse.NumberOfDataNodes != ConfiguredNodes)
@@ -335,7 +335,7 @@ namespace ElaticHealthReporter
                 }
 
                 StrBldr.AppendLine("ActivePrimaryShards: " + clusterHealthReponse.ActivePrimaryShards.ToString());
-                StrBldr.AppendLine("ActivePrimaryShards: " + clusterHealthReponse.ActiveShards.ToString());
+                StrBldr.AppendLine("ActiveShards:        " + clusterHealthReponse.ActiveShards.ToString());
                 StrBldr.AppendLine("Unassigned Shards:   " + clusterHealthReponse.UnassignedShards.ToString());
                 StrBldr.AppendLine(" ");
 
@@ -378,13 +378,13 @@ namespace ElaticHealthReporter
                 }
 
                 StrHTML.AppendLine("<TR><TD> ActivePrimaryShards</TD> <TD>" + clusterHealthReponse.ActivePrimaryShards.ToString() + " </TD></TR> ");
-                StrHTML.AppendLine("<TR><TD> ActivePrimaryShards</TD> <TD> " + clusterHealthReponse.ActiveShards.ToString() + "  </TD></TR>");
+                StrHTML.AppendLine("<TR><TD> ActiveShards</TD> <TD> " + clusterHealthReponse.ActiveShards.ToString() + "  </TD></TR>");
                 StrHTML.AppendLine("<TR><TD> Unassigned Shards</TD> <TD> " + clusterHealthReponse.UnassignedShards.ToString() + "  </TD></TR>");
                 StrHTML.AppendLine("</Table>"); 
 
 
                 StrHTML.AppendLine("</BR><p><span style=\"color: #0000ff;\"><strong>Cluster Indice inforamtion:</strong></span></p>");
-                var indices =  client.CatIndices();
+                var indices =  client.Cat.Indices();
 
 
                 StrBldr.AppendLine("Index, Health, DocsCount, DocsDeleted, Status");
