@@ -30,10 +30,11 @@ def data_nodes(cluster):
 
 def allocation(cluster):
     """Per index: (primaries assigned, copies assigned, copies unassigned, health)."""
+    data = data_nodes(cluster)
     result = {}
     for index in cluster["indices"]:
-        primaries = index["shards"] if data_nodes(cluster) else 0
-        replicas = index["shards"] * min(index["replicas"], max(data_nodes(cluster) - 1, 0))
+        primaries = index["shards"] if data else 0
+        replicas = index["shards"] * min(index["replicas"], max(data - 1, 0))
         unassigned = index["shards"] * (1 + index["replicas"]) - primaries - replicas
         health = "red" if primaries < index["shards"] else "yellow" if unassigned else "green"
         result[index["index"]] = (primaries, primaries + replicas, unassigned, health)
