@@ -32,9 +32,9 @@ namespace ElasticHealthReporter.Tests
         [Fact]
         public void DebugSwitchPrintsGreenClusterReportAndMailsNothingWhenNotifyIsRed()
         {
-            var run = new Run("/d", Cluster("master,data", "data"), true, "Notify", "red");
+            var run = new Run("/d", Cluster("master,data", "data"), BothServices, "Notify", "red");
 
-            Assert.Contains("ReplicationService10.2 *** Status: Stopped", run.Output);
+            Assert.Contains("ReplicationService10.2 *** Status: Running", run.Output);
             Assert.Contains("GroupIDElasticSearchService10 *** Status: Running", run.Output);
             Assert.Contains("Host Name:           localhost (Master)", run.Output);
             Assert.Contains("Cluster Name:        groupid", run.Output);
@@ -51,7 +51,7 @@ namespace ElasticHealthReporter.Tests
         [Fact]
         public void ScheduledRunMailsYellowClusterReportAndPrintsNothing()
         {
-            var run = new Run("", Cluster("master,data"), true, "Notify", "yellow");
+            var run = new Run("", Cluster("master,data"), BothServices, "Notify", "yellow");
 
             Assert.Equal("", run.Output);
             string mail = Assert.Single(run.Mails);
@@ -65,15 +65,25 @@ namespace ElasticHealthReporter.Tests
         [Fact]
         public void NodeDifferenceAndRedClusterMailWarnings()
         {
-            var nodeDifference = new Run("", Cluster("master,data", "data"), true, "Notify", "nodematch", "ClusterConfigurednodes", "3");
+            var nodeDifference = new Run("", Cluster("master,data", "data"), BothServices, "Notify", "nodematch", "ClusterConfigurednodes", "3");
             string mail = Assert.Single(nodeDifference.Mails);
             Assert.Contains("Subject: ***Health Warning*** - localhost(Master) Cluster Health Report", mail);
             Assert.Contains("(Differnce found. Configured nodes = 3)", mail);
 
-            var red = new Run("", Cluster("master"), true, "ClusterConfigurednodes", "0");
+            var red = new Run("", Cluster("master"), BothServices, "ClusterConfigurednodes", "0");
             mail = Assert.Single(red.Mails);
             Assert.Contains("Subject: ***Health Warning*** - localhost(Master) Cluster Health Report", mail);
             Assert.Contains("> Red</strong>", mail);
+        }
+
+        [Fact]
+        public void RefusedMailIsNotReportedAsSent()
+        {
+            var run = new Run("/d", Cluster("master,data", "data"), BothServices, "SMTPPassword", "wrong");
+
+            Assert.Contains("Authentication credentials invalid", run.Output);
+            Assert.DoesNotContain("Email sent successfuly.", run.Output);
+            Assert.Empty(run.Mails);
         }
 
         [Fact]
@@ -90,7 +100,7 @@ namespace ElasticHealthReporter.Tests
         [Fact]
         public void EmptyUrlReportsTheLocalNodeThroughGroupID()
         {
-            var run = new Run("/d", Cluster("master,data", "data"), true, "ElasticSearchUrl", "", "Notify", "red");
+            var run = new Run("/d", Cluster("master,data", "data"), BothServices, "ElasticSearchUrl", "", "Notify", "red");
 
             Assert.StartsWith("The utility require GroupID to generate report.", run.Output);
             Assert.Contains("Cluster Name:        groupid", run.Output);
@@ -103,11 +113,23 @@ namespace ElasticHealthReporter.Tests
         [Fact]
         public void StoppedElasticSearchServiceMailsWarning()
         {
-            var run = new Run("/d", Cluster("master,data", "data"), false, "Notify", "red", "ServiceName", "ReplicationService11");
+            var run = new Run("/d", Cluster("master,data", "data"), "ReplicationService11", "Notify", "red", "ServiceName", "ReplicationService11");
 
-            Assert.Contains("ReplicationService11 *** Status: Stopped", run.Output);
+            Assert.Contains("ReplicationService11 *** Status: Running", run.Output);
             Assert.Contains("GroupIDElasticSearchService10 *** Status: Stopped", run.Output);
             Assert.Contains("Subject: ***Health Warning*** - localhost(Master) Cluster Health Report", Assert.Single(run.Mails));
+        }
+
+        [Fact]
+        public void StoppedReplicationServiceMailsWarningOnTheMasterOnly()
+        {
+            var master = new Run("/d", Cluster("master,data", "data"), "GroupIDElasticSearchService10", "Notify", "red");
+            Assert.Contains("ReplicationService10.2 *** Status: Stopped", master.Output);
+            Assert.Contains("Subject: ***Health Warning*** - localhost(Master) Cluster Health Report", Assert.Single(master.Mails));
+
+            var slave = new Run("/d", Cluster("data", "master,data"), "GroupIDElasticSearchService10", "Notify", "red");
+            Assert.Contains("Host Name:           localhost (Slave)", slave.Output);
+            Assert.Empty(slave.Mails);
         }
     }
 }

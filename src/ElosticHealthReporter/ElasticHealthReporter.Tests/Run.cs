@@ -13,17 +13,19 @@ namespace ElasticHealthReporter.Tests
     /// <summary>
     /// One run of the built program under Mono as a user runs it: in a folder of its own holding the program and its own
     /// ElasticHealthReporter.exe.config, standard input closed, with the Elasticsearch stand-in on port 9200 serving the
-    /// given cluster (none: not reachable) and aiosmtpd on port 2525 taking the mails.
+    /// given cluster (none: not reachable) and the mail server stand-in on port 2525 taking the mails after STARTTLS and
+    /// the login reporter/secret, which the config carries.
     /// </summary>
     public sealed class Run
     {
-        const string PidFile = "/run/GroupIDElasticSearchService10.pid";
+        public const string BothServices = "ReplicationService10.2 GroupIDElasticSearchService10";
 
         public readonly string Output, Log;
         public readonly string[] Mails;
 
+        /// <param name="runningServices">the services the Service Control Manager stand-in sees running, space-separated</param>
         /// <param name="settings">appSettings keys and the values they take, in pairs</param>
-        public Run(string arguments, string cluster, bool serviceRunning = true, params string[] settings)
+        public Run(string arguments, string cluster, string runningServices = BothServices, params string[] settings)
         {
             string dir = Directory.CreateTempSubdirectory("ElasticHealthReporter").FullName;
             foreach (string file in Directory.GetFiles(Meta("ProgramDir")))
@@ -32,6 +34,7 @@ namespace ElasticHealthReporter.Tests
             }
             string config = Path.Combine(dir, "ElasticHealthReporter.exe.config");
             XDocument xml = XDocument.Load(config);
+            settings = new[] { "SMTPUser", "reporter", "SMTPPassword", "secret" }.Concat(settings).ToArray();
             for (int i = 0; i < settings.Length; i += 2)
             {
                 xml.Descendants("add").Single(add => (string)add.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
@@ -44,15 +47,15 @@ namespace ElasticHealthReporter.Tests
                 File.WriteAllText(Path.Combine(dir, "cluster.json"), cluster);
                 elastic = Start("python3", Path.Combine(Meta("StubsDir"), "elasticsearch.py") + " cluster.json 9200", dir, 9200);
             }
-            if (serviceRunning)
+            foreach (string service in BothServices.Split(' '))
             {
-                File.WriteAllText(PidFile, (elastic ?? Process.GetCurrentProcess()).Id.ToString());
+                File.Delete("/run/" + service + ".pid");
             }
-            else
+            foreach (string service in runningServices.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
-                File.Delete(PidFile);
+                File.WriteAllText("/run/" + service + ".pid", (elastic ?? Process.GetCurrentProcess()).Id.ToString());
             }
-            Process sink = Start("/usr/bin/python3", "-u -m aiosmtpd -n -l localhost:2525", dir, 2525);
+            Process sink = Start("/usr/bin/python3", "-u " + Path.Combine(Meta("StubsDir"), "smtp.py") + " " + dir + " 2525 reporter secret", dir, 2525);
             try
             {
                 Process program = Start("mono", "--optimize=-inline ElasticHealthReporter.exe " + arguments, dir, 0);
@@ -95,6 +98,7 @@ namespace ElasticHealthReporter.Tests
         static Process Start(string file, string arguments, string dir, int port)
         {
             var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.Environment["XDG_CONFIG_HOME"] = dir;
             Process process = Process.Start(info);
             process.StandardInput.Close();
             while (port != 0 && !Listening(port))

@@ -25,7 +25,7 @@ namespace ElaticHealthReporter
 
             SmptClient.UseDefaultCredentials = false;
             SmptClient.Credentials = new NetworkCredential(username, password);
-            SmptClient.EnableSsl = false;
+            SmptClient.EnableSsl = true;
 
             LogFile("Successfuly Created SMTP Client", "INFO");
 

@@ -47,6 +47,7 @@ namespace ElaticHealthReporter
             bool Status                = true;
             string NodeName            = string.Empty;
             string NodeRole            = string.Empty;
+            bool SvcStopped            = false;
 
             int ConfiguredNodes        = Convert.ToInt32(ConfigurationManager.AppSettings["ClusterConfigurednodes"]);
 
@@ -191,10 +192,7 @@ namespace ElaticHealthReporter
                     else
                     {
 
-                        if (NodeRole == "Master")
-                        {
-                            Status = false;
-                        }
+                        SvcStopped = true;
 
 
                         tmpColor = "#ff0000"; 
@@ -234,10 +232,10 @@ namespace ElaticHealthReporter
                         StrBldr.AppendLine("Error Scanning services on specified computer");
                         StrBldr.AppendLine("Message: " + SvcEx.Message);
                     }
-                    string LogMessageExp = string.Format(string.Format("Main Exception: {0} {1} Inner Exception: {2} {1} StackTrace: {3} {1} TargetSite: {4}",
-                        SvcEx.Message, Environment.NewLine, SvcEx.InnerException, SvcEx.StackTrace, SvcEx.TargetSite));
-                    string LogMessageExpHtml = string.Format(string.Format("Main Exception: {0} <BR><BR> Inner Exception: {1} <BR><BR> StackTrace: {2} <BR><BR> TargetSite: {3}",
-                     SvcEx.Message, SvcEx.InnerException, SvcEx.StackTrace, SvcEx.TargetSite));
+                    string LogMessageExp = string.Format("Main Exception: {0} {1} Inner Exception: {2} {1} StackTrace: {3} {1} TargetSite: {4}",
+                        SvcEx.Message, Environment.NewLine, SvcEx.InnerException, SvcEx.StackTrace, SvcEx.TargetSite);
+                    string LogMessageExpHtml = string.Format("Main Exception: {0} <BR><BR> Inner Exception: {1} <BR><BR> StackTrace: {2} <BR><BR> TargetSite: {3}",
+                     SvcEx.Message, SvcEx.InnerException, SvcEx.StackTrace, SvcEx.TargetSite);
                     Notifier.LogFile(LogMessageExp, "ERROR");
                     StrHTML.AppendLine("</BR><p><span style=\"color: #0000ff;\"><strong>Exception Information:</strong></span></p>");
                     StrHTML.AppendLine(string.Format("<BR><strong><span style=\"color: {0};\"> {1}</span></strong></td></tr>", "#ff0000", LogMessageExpHtml));
@@ -292,6 +290,10 @@ namespace ElaticHealthReporter
                         Ex.Message, Ex.InnerException, Ex.StackTrace, Ex.TargetSite), "ERROR");
                 }
 
+                if (SvcStopped && NodeRole == "Master")
+                {
+                    Status = false;
+                }
 
 
                 if (string.IsNullOrEmpty(NodeName))
@@ -477,7 +479,7 @@ namespace ElaticHealthReporter
 
                 if (isSendEmail)
                 {
-                    Notifier.SendEmail(StrHTML, Status, MailSubj);
+                    isSendEmail = Notifier.SendEmail(StrHTML, Status, MailSubj);
                 }
 
 
@@ -498,10 +500,10 @@ namespace ElaticHealthReporter
             {
                 Status = false;
 
-                string LogMessageMainExp = string.Format(string.Format("Main Exception: {0} {1} Inner Exception: {2} {1} StackTrace: {3} {1} TargetSite: {4}",
-                        ExMain.Message, Environment.NewLine, ExMain.InnerException, ExMain.StackTrace, ExMain.TargetSite));
-                string LogMessageMainExpHtml = string.Format(string.Format("Main Exception: {0} <BR><BR> Inner Exception: {1} <BR><BR> StackTrace: {2} <BR><BR> TargetSite: {3}",
-                 ExMain.Message, ExMain.InnerException, ExMain.StackTrace, ExMain.TargetSite));
+                string LogMessageMainExp = string.Format("Main Exception: {0} {1} Inner Exception: {2} {1} StackTrace: {3} {1} TargetSite: {4}",
+                        ExMain.Message, Environment.NewLine, ExMain.InnerException, ExMain.StackTrace, ExMain.TargetSite);
+                string LogMessageMainExpHtml = string.Format("Main Exception: {0} <BR><BR> Inner Exception: {1} <BR><BR> StackTrace: {2} <BR><BR> TargetSite: {3}",
+                 ExMain.Message, ExMain.InnerException, ExMain.StackTrace, ExMain.TargetSite);
                 Notifier.LogFile(LogMessageMainExp, "ERROR");
                 StrHTML.AppendLine("</BR><p><span style=\"color: #0000ff;\"><strong>Exception Information:</strong></span></p>");
                 StrHTML.AppendLine(string.Format("<BR><strong><span style=\"color: {0};\"> {1}</span></strong></td></tr>", "#ff0000", LogMessageMainExpHtml));
