@@ -134,7 +134,7 @@ namespace ElaticHealthReporter
                     {
                         Console.WriteLine("Error: unrecognized or incomplete command line.");
 
-                        Notifier.LogFile("unrecognized or incomplete command line. [ElasticHealthReporter.exe " + args[0].ToString() + "]", "ERROR");
+                        Notifier.LogFile("unrecognized or incomplete command line. [ElasticHealthReporter.exe " + args[0] + "]", "ERROR");
 
                         Console.WriteLine(SBUsage);
                         Console.ReadLine();
@@ -227,7 +227,7 @@ namespace ElaticHealthReporter
                 {
                     Status = false;
                     if (SvcEx.Source.Equals("System.ServiceProcess", StringComparison.OrdinalIgnoreCase) 
-                        && (SvcEx.Message.ToString().IndexOf("This operation might require other privileges", StringComparison.OrdinalIgnoreCase) > -1))
+                        && (SvcEx.Message.IndexOf("This operation might require other privileges", StringComparison.OrdinalIgnoreCase) > -1))
                     {
                         StrBldr.AppendLine("Error Scanning services on specified computer");
                         StrBldr.AppendLine("Message: " + SvcEx.Message);
