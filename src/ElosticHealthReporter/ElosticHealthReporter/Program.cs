@@ -412,7 +412,7 @@ namespace ElaticHealthReporter
 
                 Notifier.LogFile("Message for display and email process completed ..... ", "INFO");
 
-                bool isSendEmail = string.IsNullOrEmpty(AlertType) ? true : false;
+                bool isSendEmail = string.IsNullOrEmpty(AlertType);
 
 
                 if (isSendEmail == false)
